@@ -1,0 +1,56 @@
+namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
+{
+    using System;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Xml.Linq;
+    using log4net;
+    using Common.WebServiceModel;
+    using Substitution;
+
+    public class FakeInfoClient_GetVersionInfoAsync_ResultAction : WorkflowAction
+    {
+        private static readonly ILog Log = LogManager.GetLogger(typeof(FakeInfoClient_GetVersionInfoAsync_ResultAction));
+
+        public FakeInfoClient_GetVersionInfoAsync_ResultAction() { }
+
+        public VersionInfo Result {get;set;}
+
+        async public override Task<object> RunAsync(CancellationToken cancellationToken)
+        {
+            return await Task.Run(async () =>
+                {
+                    return this.Result;
+                })
+                .ConfigureAwait(false);
+        }
+
+        public override void FromXML(XElement element)
+        {
+            if (element == null) throw new ArgumentNullException(@"element");
+
+            try
+            {
+                string curtype = this.GetType().FullName;
+                Log.InfoFormat(@"{0}.FromXML({1}) started...",curtype,GetXElementPath(element));
+                var eRes = element.Element(@"result");
+                if (eRes == null)
+                {
+                    throw new SubstitutionException(string.Format(@"Error substitution file loading: {0} <result> required",
+                        GetXElementPath(element)));
+                }
+                this.Result = new VersionInfo();
+                Result.FromXML(eRes);
+                Log.InfoFormat(@"{0}.FromXML({1}), done",curtype,GetXElementPath(element));
+            }
+            catch (SubstitutionException ex)
+            {
+                throw ;
+            }
+            catch (Exception ex)
+            {
+                throw new SubstitutionException(ex.Message,ex);
+            }
+        }
+    }
+}
