@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
+using Elbetix.SiriusCAD.Cloud.Client.NetClients;
 using Elbetix.SiriusCAD.Cloud.Client.Substitution;
 using Elbetix.SiriusCAD.Cloud.Common;
 

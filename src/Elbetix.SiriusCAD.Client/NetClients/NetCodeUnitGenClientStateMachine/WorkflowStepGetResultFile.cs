@@ -27,7 +27,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
             string fileDir = string.Empty;
             if (!string.IsNullOrEmpty(Env.Result.resultData[idx].fileDir))
             {
-                fileDir = Env.Result.resultData[idx].fileDir.Replace("/", "\\");
+                fileDir = Env.Result.resultData[idx].fileDir.Replace('/', Path.DirectorySeparatorChar);
             }
 
             if (Env.Progress != null)

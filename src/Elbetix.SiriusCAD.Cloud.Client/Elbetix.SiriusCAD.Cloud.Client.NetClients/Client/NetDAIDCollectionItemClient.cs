@@ -1,6 +1,5 @@
 using Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel;
 using Elbetix.SiriusCAD.Cloud.Common;
-using Elbetix.SiriusCAD.Cloud.Common.WebServiceAPIModel;
 using Elbetix.SiriusCAD.Cloud.Common.WebServiceModel;
 using Newtonsoft.Json;
 using System;

@@ -19,7 +19,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
             return await Task.Run(() => {
                 if(identity == null)
                     throw new ArgumentNullException("identity is null");
-                var idFile = Path.Combine(AdminFilesPath, "identities.xml");
+                var idFile = Path.Combine(AdminFilesPath, "Identities.xml");
                 var prj = XElement.Load(idFile);
                 var items = new List<Identity>();
                 foreach(var itemE in prj.Elements("identity")) {

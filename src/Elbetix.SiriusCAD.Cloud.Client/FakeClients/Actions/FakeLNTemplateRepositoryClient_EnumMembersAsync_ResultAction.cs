@@ -1,29 +1,48 @@
+using Elbetix.SiriusCAD.Cloud.Common;
+using Elbetix.SiriusCAD.Cloud.Client;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using log4net;
+using System.IO;
+
 namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
 {
-    using System;
-    using System.Threading;
-    using System.Threading.Tasks;
-    using System.Xml.Linq;
-    using Common;
-    using FileSysRepositories;
-    using log4net;
-
     public class FakeLNTemplateRepositoryClient_EnumMembersAsync_ResultAction : WorkflowAction
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(FakeLNTemplateRepositoryClient_EnumMembersAsync_ResultAction));
+        static readonly ILog Log = LogManager.GetLogger(typeof(FakeLNTemplateRepositoryClient_EnumMembersAsync_ResultAction));
 
-        public FakeLNTemplateRepositoryClient_EnumMembersAsync_ResultAction() { }
+        public FakeLNTemplateRepositoryClient_EnumMembersAsync_ResultAction()
+        {
+            this.Result = new List<LNTemplateInfo>();
+        }
 
         public string LNTSourceDir { get; set; }
 
-        async public override Task<object> RunAsync(CancellationToken cancellationToken)
+        public List<LNTemplateInfo> Result { get; set; }
+
+
+        public override async Task<Object> RunAsync(CancellationToken cancellationToken)
         {
-            return await Task.Run(async () =>
+            return await Task.Run(() =>
+            {
+                foreach (var lntPath in Directory.GetFiles(LNTSourceDir, "*.lnt"))
                 {
-                    var rep = new FileSysLNTemplateRepository(this.LNTSourceDir);
-                    return await rep.EnumMembersAsync(cancellationToken);
-                })
-                .ConfigureAwait(false);
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    var lnt = XElement.Load(lntPath);
+                                       
+
+                    var ltiResult = LNTemplateInfo.Load(lnt);
+
+                    this.Result.Add(ltiResult);
+                }
+
+                return Result;
+            })
+          .ConfigureAwait(false);
         }
 
         public override void FromXML(XElement element)

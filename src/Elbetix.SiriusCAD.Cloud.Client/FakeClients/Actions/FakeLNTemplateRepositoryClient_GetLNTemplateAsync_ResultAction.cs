@@ -1,30 +1,51 @@
+using Elbetix.SiriusCAD.Cloud.Common;
+using Elbetix.SiriusCAD.Cloud.Client;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using log4net;
+using System.IO;
+
 namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
 {
-    using System;
-    using System.Threading;
-    using System.Threading.Tasks;
-    using System.Xml.Linq;
-    using FileSysRepositories;
-    using log4net;
-
     public class FakeLNTemplateRepositoryClient_GetLNTemplateAsync_ResultAction : WorkflowAction
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(FakeLNTemplateRepositoryClient_GetLNTemplateAsync_ResultAction));
+        static readonly ILog Log = LogManager.GetLogger(typeof(FakeLNTemplateRepositoryClient_GetLNTemplateAsync_ResultAction));
 
-        public FakeLNTemplateRepositoryClient_GetLNTemplateAsync_ResultAction() { }
+        public FakeLNTemplateRepositoryClient_GetLNTemplateAsync_ResultAction()
+        {
+
+        }
 
         public string LNTSourceDir { get; set; }
 
         public Guid Id { get; set; }
 
-        async public override Task<object> RunAsync(CancellationToken cancellationToken)
+        public XElement Result { get; set; }
+
+        public override async Task<Object> RunAsync(CancellationToken cancellationToken)
         {
-            return await Task.Run(async () =>
+            return await Task.Run(() =>
+            {
+                foreach (var lntPath in Directory.GetFiles(LNTSourceDir, "*.lnt"))
                 {
-                    var rep = new FileSysLNTemplateRepository(this.LNTSourceDir);
-                    return await rep.GetLNTemplateAsync(cancellationToken,this.Id);
-                })
-                .ConfigureAwait(false);
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    var lnt = XElement.Load(lntPath);
+
+                    var ltiResult = LNTemplateInfo.Load(lnt);
+
+                    if (ltiResult.Id == this.Id)
+                    {
+                        this.Result = lnt;
+                        break;
+                    }
+                }
+
+                return Result;
+            })
+          .ConfigureAwait(false);
         }
 
         public override void FromXML(XElement element)

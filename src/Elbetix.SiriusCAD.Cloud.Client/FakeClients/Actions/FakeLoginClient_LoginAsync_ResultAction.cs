@@ -1,54 +1,62 @@
+using log4net;
+using Elbetix.SiriusCAD.Cloud.Client.Substitution;
+using System;
+using System.Xml.Linq;
+
 namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
 {
-    using System;
-    using System.Threading;
-    using System.Threading.Tasks;
-    using System.Xml.Linq;
-    using log4net;
-    using Substitution;
 
     public class FakeLoginClient_LoginAsync_ResultAction : WorkflowAction
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(FakeLoginClient_LoginAsync_ResultAction));
+        static readonly ILog Log = LogManager.GetLogger(typeof(FakeLoginClient_LoginAsync_ResultAction));
 
-        public FakeLoginClient_LoginAsync_ResultAction() { }
-
-        public string Result {get;set;}
-
-        async public override Task<object> RunAsync(CancellationToken cancellationToken)
+        public FakeLoginClient_LoginAsync_ResultAction()
         {
-            return await Task.Run(async () =>
-                {
-                    return this.Result;
-                })
-                .ConfigureAwait(false);
+        }
+
+        public string Result { get; set; }
+
+        public override async System.Threading.Tasks.Task<Object> RunAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            return await System.Threading.Tasks.Task.Run(() =>
+            {
+                return this.Result;
+            })
+         .ConfigureAwait(false);
         }
 
         public override void FromXML(XElement element)
         {
-            if (element == null) throw new ArgumentNullException(@"element");
+            if (element == null)
+            {
+                throw new ArgumentNullException(nameof(element));
+            }
 
             try
             {
-                string curtype = this.GetType().FullName;
-                Log.InfoFormat(@"{0}.FromXML({1}) started...",curtype,GetXElementPath(element));
-                var eRes = element.Element(@"result");
-                if (eRes == null)
+                string className = GetType().FullName;
+                Log.InfoFormat("{0}.FromXML({1}) started...", className, GetXElementPath(element));
+
+                var content = element.Element("content");
+
+                if (content == null)
                 {
-                    throw new SubstitutionException(string.Format(@"Error substitution file loading: {0} <result> required",
-                        GetXElementPath(element)));
+                    throw new SubstitutionException(string.Format("Error substitution file loading: {0} <content> required", GetXElementPath(element)));
                 }
-                Result = eRes.Value;
-                Log.InfoFormat(@"{0}.FromXML({1}), done",curtype,GetXElementPath(element));
+
+                this.Result = content.Value.Trim();
+
+                Log.InfoFormat("{0}.FromXML({1}), done", className, GetXElementPath(element));
             }
-            catch (SubstitutionException ex)
+            catch (SubstitutionException)
             {
-                throw ;
+                throw;
             }
             catch (Exception ex)
             {
-                throw new SubstitutionException(ex.Message,ex);
+                throw new SubstitutionException(string.Format("Error substitution file loading: {0} - {1}", GetXElementPath(element), ex.Message), ex);
             }
         }
+
     }
 }

@@ -205,7 +205,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetIEDCodeGenClientStateMach
             string fileDir = string.Empty;
             if (!string.IsNullOrEmpty(Env.Result.resultData[curIndex].fileDir))
             {
-                fileDir = Env.Result.resultData[curIndex].fileDir.Replace("/","\\");
+                fileDir = Env.Result.resultData[curIndex].fileDir.Replace('/', Path.DirectorySeparatorChar);
             }
             
             if (Env.Progress != null) Env.Progress.Report(new List<string>() { string.Format(MsgStrings.GetFile, fileName) });

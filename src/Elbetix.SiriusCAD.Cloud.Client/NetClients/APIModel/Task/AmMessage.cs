@@ -26,7 +26,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel.Task
 
         argsDescr = (AmArgsDescr)Enum.Parse(typeof(AmArgsDescr), element.Attribute("argsDescr").Value, true);
 
-        if (argsDescr != AmArgsDescr.None)
+        if (argsDescr != AmArgsDescr.empty)
         {
           args = new List<string>();
           XElement elArgs = element.Element("args");

@@ -83,7 +83,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client {
       appender.Layout = new PatternLayout("%date{HH:mm:ss:fff} %level %logger - %message%newline");
       appender.DatePattern = "'log_'dd-MM-yyyy'.txt'";
       var loggFile = _logDir;
-      if (!loggFile.EndsWith("\\")) loggFile += "\\";
+      if (!loggFile.EndsWith(Path.DirectorySeparatorChar.ToString())) loggFile += Path.DirectorySeparatorChar;
       appender.File = loggFile;
       appender.AppendToFile = true;
       appender.RollingStyle = RollingFileAppender.RollingMode.Date;
