@@ -1,0 +1,10 @@
+namespace Elbetix.SiriusCAD.Cloud.Common
+{
+    /// <summary>
+    /// Фаза сегмента лицензии.
+    /// </summary>
+    public enum LicenseSegmentPhase
+    {
+        None = 0
+    }
+}

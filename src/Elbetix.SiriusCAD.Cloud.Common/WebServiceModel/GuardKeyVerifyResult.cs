@@ -1,0 +1,9 @@
+namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
+{
+    /// <summary>
+    /// Результат проверки параметров ключа защиты.
+    /// </summary>
+    public class GuardKeyVerifyResult
+    {
+    }
+}
