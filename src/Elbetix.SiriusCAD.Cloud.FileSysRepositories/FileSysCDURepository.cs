@@ -44,9 +44,7 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                 throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, infoPath));
             }
 
-            // локальный каталог всегда Local, что бы ни было записано в описании
-            var info = RepositoryInfo.Load(XElement.Load(infoPath));
-            _info = new RepositoryInfo(info.Id, info.BehaviorFlags, RepositoryLocation.Local, info.ReposInterface, info.Name, info.Description);
+            _info = RepositoryInfo.Load(XElement.Load(infoPath));
             _repositoryDir = repositoryDir;
             Log.DebugFormat("Открыт каталог единиц {0}: {1}", _repositoryDir, _info.Id);
         }

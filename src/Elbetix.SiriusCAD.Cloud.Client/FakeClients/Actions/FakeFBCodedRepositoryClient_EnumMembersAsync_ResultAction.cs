@@ -23,6 +23,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
 
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
+                Result.Clear();
                 foreach (string file in Directory.GetFiles(S4lSourceDir, "*.s4l")) {
                     cancellationToken.ThrowIfCancellationRequested();
                     XElement elem = XElement.Load(file);

@@ -28,6 +28,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
         {
             return await Task.Run(() =>
             {
+                this.Result = null;
                 foreach (var lntPath in Directory.GetFiles(LNTSourceDir, "*.lnt"))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
