@@ -62,7 +62,7 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
                 foreach (var itemE in propsE.Elements("local"))
                 {
                     var item = new LocalPropertyItem() { PropertyKey = (string)itemE.Attribute("propertyKey") };
-                    readString(itemE, item);
+                    item.FromXML(itemE);
                     PropResources.Add(item);
                 }
             }
@@ -96,7 +96,7 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
             var propsE = new XElement("propResources");
             foreach (var item in PropResources)
             {
-                var itemE = writeString(item);
+                var itemE = item.ToXML();
                 itemE.SetAttributeValue("propertyKey", item.PropertyKey);
                 propsE.Add(itemE);
             }
@@ -176,15 +176,6 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
             return element;
         }
 
-        // <local id="…" lang="…" recVersion="…">значение</local>
-        private static void readString(XElement element, LocalStringItem item)
-        {
-            item.Id = (int?)element.Attribute("id");
-            item.Lang = (string)element.Attribute("lang");
-            item.Value = element.Value;
-            item.RecVersion = (int?)element.Attribute("recVersion");
-        }
-
         private static void readStrings(XElement listElement, List<LocalStringItem> items)
         {
             if (listElement == null)
@@ -192,18 +183,9 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
             foreach (var itemE in listElement.Elements("local"))
             {
                 var item = new LocalStringItem();
-                readString(itemE, item);
+                item.FromXML(itemE);
                 items.Add(item);
             }
-        }
-
-        private static XElement writeString(LocalStringItem item)
-        {
-            var element = new XElement("local", item.Value);
-            element.SetAttributeValue("id", item.Id);
-            element.SetAttributeValue("lang", item.Lang);
-            element.SetAttributeValue("recVersion", item.RecVersion);
-            return element;
         }
 
         private static XElement writeStrings(string name, List<LocalStringItem> items)
@@ -211,7 +193,7 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
             var element = new XElement(name);
             foreach (var item in items)
             {
-                element.Add(writeString(item));
+                element.Add(item.ToXML());
             }
             return element;
         }

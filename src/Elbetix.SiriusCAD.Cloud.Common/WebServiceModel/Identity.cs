@@ -67,7 +67,7 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
                     foreach (var itemE in nickNamesE.Elements("local"))
                     {
                         var item = new LocalStringItem();
-                        readString(itemE, item);
+                        item.FromXML(itemE);
                         Employee.NickNameResources.Add(item);
                     }
                 }
@@ -77,7 +77,7 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
                     foreach (var itemE in propsE.Elements("local"))
                     {
                         var item = new LocalPropertyItem() { PropertyKey = (string)itemE.Attribute("propertyKey") };
-                        readString(itemE, item);
+                        item.FromXML(itemE);
                         Employee.PropResources.Add(item);
                     }
                 }
@@ -158,13 +158,13 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
                 var nickNamesE = new XElement("nickNameResources");
                 foreach (var item in Employee.NickNameResources)
                 {
-                    nickNamesE.Add(writeString(item));
+                    nickNamesE.Add(item.ToXML());
                 }
                 employeeE.Add(nickNamesE);
                 var propsE = new XElement("propResources");
                 foreach (var item in Employee.PropResources)
                 {
-                    var itemE = writeString(item);
+                    var itemE = item.ToXML();
                     itemE.SetAttributeValue("propertyKey", item.PropertyKey);
                     propsE.Add(itemE);
                 }
@@ -214,24 +214,6 @@ namespace Elbetix.SiriusCAD.Cloud.Common.WebServiceModel
                 rolesE.Add(itemE);
             }
             element.Add(rolesE);
-        }
-
-        // <local id="…" lang="…" recVersion="…">значение</local>
-        private static void readString(XElement element, LocalStringItem item)
-        {
-            item.Id = (int?)element.Attribute("id");
-            item.Lang = (string)element.Attribute("lang");
-            item.Value = element.Value;
-            item.RecVersion = (int?)element.Attribute("recVersion");
-        }
-
-        private static XElement writeString(LocalStringItem item)
-        {
-            var element = new XElement("local", item.Value);
-            element.SetAttributeValue("id", item.Id);
-            element.SetAttributeValue("lang", item.Lang);
-            element.SetAttributeValue("recVersion", item.RecVersion);
-            return element;
         }
 
         private static T readEnum<T>(XElement element, string name) where T : struct
