@@ -427,6 +427,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 Log.Error(ex.Message, ex);
                 throw;
             }
+            catch (NotFoundException ex)
+            {
+                Log.Error(ex.Message, ex);
+                throw;
+            }
             catch (CloudOperationException ex)
             {
                 Log.Error(ex.Message, ex);
