@@ -116,20 +116,7 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                     }
 
                     // удалить файлы единицы этого типа, уже лежащие в папке
-                    String[] dirFiles = Directory.GetFiles(destDir, "*.manifest", SearchOption.TopDirectoryOnly);
-                    String sameDirManifest = null;
-                    for (Int32 ei = 0; sameDirManifest == null && ei < dirFiles.Length; ++ei)
-                    {
-                        try
-                        {
-                            if (CDUInfo.FromFile(dirFiles[ei]).TypeId == typeId)
-                                sameDirManifest = dirFiles[ei];
-                        }
-                        catch
-                        {
-                            //Ошибка чтения манифеста
-                        }
-                    }
+                    String sameDirManifest = findManifest(destDir, typeId);
                     if (sameDirManifest != null)
                     {
                         File.Delete(sameDirManifest);
@@ -191,20 +178,7 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                 await Task.Run(() =>
                 {
                     // найдём в этом каталоге манифест, соответствующий требуемому типу
-                    String[] findFiles = Directory.GetFiles(srcDir, "*.manifest", SearchOption.TopDirectoryOnly);
-                    String manifestPath = null;
-                    for (Int32 i = 0; manifestPath == null && i < findFiles.Length; ++i)
-                    {
-                        try
-                        {
-                            if (CDUInfo.FromFile(findFiles[i]).TypeId == typeId)
-                                manifestPath = findFiles[i];
-                        }
-                        catch
-                        {
-                            //Ошибка чтения манифеста
-                        }
-                    }
+                    String manifestPath = findManifest(srcDir, typeId);
                     if (manifestPath == null)
                         throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, ".manifest"));
 
@@ -281,6 +255,24 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                 Log.Error(ex.Message, ex);
                 throw new RepositoryException(ex.Message, ex);
             }
+        }
+
+        // манифест единицы типа typeId в папке dir (null, если его нет)
+        private static String findManifest(String dir, Guid typeId)
+        {
+            foreach (String file in Directory.GetFiles(dir, "*.manifest", SearchOption.TopDirectoryOnly))
+            {
+                try
+                {
+                    if (CDUInfo.FromFile(file).TypeId == typeId)
+                        return file;
+                }
+                catch
+                {
+                    //Ошибка чтения манифеста
+                }
+            }
+            return null;
         }
 
         private String getManifestPath(Guid typeId)
