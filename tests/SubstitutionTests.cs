@@ -211,7 +211,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
         }
 
         [Fact]
-        public async Task CompanyAndIdentitySavesTakeNewIdsFromTheFileCounters()
+        public async Task CompanyAndIdentityFakesSaveWithNewIdsFromTheFileCountersCheckLoginsAndDelete()
         {
             using var folder = new SubstitutionFolder();
             folder.Write("AdminFiles/companies.xml", "<companies maxCompanyId=\"7\" maxCompanyNameResourceId=\"20\" maxCompanyPropResourceId=\"0\" " +
@@ -220,8 +220,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             folder.Write("AdminFiles/Identities.xml", "<identities companyId=\"41\" />");
             const string companyFake = "FakeCompanyRepositoryClient", identityFake = "FakeIdentityRepositoryClient";
             folder.WriteSubst(
-                Fake(companyFake, "", Result(companyFake, "EnumAsync"), Result(companyFake, "SaveAsync")),
-                Fake(identityFake, "", Result(identityFake, "EnumAsync"), Result(identityFake, "SaveAsync")),
+                Fake(companyFake, "", Result(companyFake, "EnumAsync"), Result(companyFake, "SaveAsync"), Result(companyFake, "DeleteAsync")),
+                Fake(identityFake, "", Result(identityFake, "EnumAsync"), Result(identityFake, "SaveAsync"),
+                    Result(identityFake, "CheckLoginExistsAsync"), Result(identityFake, "DeleteAsync")),
                 Fake("FakeRolesAreaClient", "", Result("FakeRolesAreaClient", "EnumAsync")));
 
             var company = new Company { DefaultLang = "en" };
@@ -253,6 +254,15 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal(42, first.Id);
             Assert.Equal(43, second.Id);
             Assert.Equal(new[] { "smith", "jones" }, (await identities.EnumAsync(None)).Select(i => i.Account.Login));
+            Assert.True(await identities.CheckLoginExistsAsync(None, "jones"));
+            Assert.False(await identities.CheckLoginExistsAsync(None, "nobody"));
+
+            await identities.DeleteAsync(None, 42);
+            Assert.Equal(new[] { "jones" }, (await identities.EnumAsync(None)).Select(i => i.Account.Login));
+            await Assert.ThrowsAsync<NotFoundException>(() => identities.DeleteAsync(None, 42));
+            await companies.DeleteAsync(None, 8);
+            Assert.Empty(await companies.EnumAsync(None));
+            await Assert.ThrowsAsync<NotFoundException>(() => companies.DeleteAsync(None, 8));
         }
 
         [Theory]

@@ -128,6 +128,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             {
                                 (action as FakeCompanyRepositoryClient_DeleteAsync_ResultAction).AdminFilesPath = AdminFilesPath;
                                 (action as FakeCompanyRepositoryClient_DeleteAsync_ResultAction).id = id;
+                                await action.RunAsync(cancellationToken);
                             }
                             else
                             {

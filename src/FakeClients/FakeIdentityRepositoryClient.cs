@@ -132,6 +132,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             {
                                 (action as FakeIdentityRepositoryClient_CheckLoginExistsAsync_ResultAction).AdminFilesPath = AdminFilesPath;
                                 (action as FakeIdentityRepositoryClient_CheckLoginExistsAsync_ResultAction).login = login;
+                                result = (bool)await action.RunAsync(cancellationToken);
                             }
                             else
                             {
@@ -171,6 +172,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             {
                                 (action as FakeIdentityRepositoryClient_DeleteAsync_ResultAction).AdminFilesPath = AdminFilesPath;
                                 (action as FakeIdentityRepositoryClient_DeleteAsync_ResultAction).id = id;
+                                await action.RunAsync(cancellationToken);
                             }
                             else
                             {

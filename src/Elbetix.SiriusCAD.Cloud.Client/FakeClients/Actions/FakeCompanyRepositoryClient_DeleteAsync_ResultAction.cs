@@ -1,5 +1,8 @@
+using Elbetix.SiriusCAD.Cloud.Common;
 using Elbetix.SiriusCAD.Cloud.Common.WebServiceModel;
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -13,7 +16,15 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         }
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
-                return 0;
+                var compFile = Path.Combine(AdminFilesPath, "companies.xml");
+                var prj = XElement.Load(compFile);
+                var itemE = prj.Elements("company").FirstOrDefault(e => (int?)e.Attribute("id") == id);
+                if(itemE == null)
+                    throw new NotFoundException(string.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
+                itemE.Remove();
+                cancellationToken.ThrowIfCancellationRequested();
+                prj.Save(compFile);
+                return (object)null;
             }).ConfigureAwait(false);
         }
     }

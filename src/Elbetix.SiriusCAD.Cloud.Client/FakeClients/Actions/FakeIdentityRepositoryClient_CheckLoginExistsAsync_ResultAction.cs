@@ -1,5 +1,7 @@
 using Elbetix.SiriusCAD.Cloud.Common.WebServiceModel;
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -14,7 +16,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
 
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
-                return 0;
+                var prj = XElement.Load(Path.Combine(AdminFilesPath, "Identities.xml"));
+                return prj.Elements("identity").Any(e => (string)e.Element("account")?.Attribute("login") == login);
             }).ConfigureAwait(false);
         }
     }
