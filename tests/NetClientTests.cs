@@ -251,6 +251,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Stand-in roles area");
             client.AuthHeaderProvider = new BearerAuthHeaderProvider(Server.Token);
             Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Stand-in roles area");
+            Company company = await SaveCompanyAsync(NewCompany("Cyrillic"));
+            string login = "иван-" + NewLogin();
+            await Server.Authorized(IdentityRepositoryClientFactory.CreateInstance(null, Server.BaseUri)).SaveAsync(None, NewIdentity(company, login, "пароль", Text("en", "Ivan")));
+            client.AuthHeaderProvider = new LoginPasswordAuth(login, "пароль");
+            Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Cyrillic area");
             client.AuthHeaderProvider = new AnonymousAuthHeaderProvider();
             await Assert.ThrowsAsync<SecurityException>(() => client.EnumAsync(None));
             client.AuthHeaderProvider = new GuardantAuthHeaderProvider();

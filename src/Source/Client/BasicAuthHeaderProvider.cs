@@ -17,7 +17,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client
             if (HasValue)
             {
                 var authzTxt = (GetLogin() ?? String.Empty) + ":" + (GetPassword() ?? String.Empty);
-                var authzTxtB64 = Convert.ToBase64String(UTF8Encoding.ASCII.GetBytes(authzTxt));
+                var authzTxtB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(authzTxt));
                 return new AuthenticationHeaderValue("Basic", authzTxtB64);
             }
             else
