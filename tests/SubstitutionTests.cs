@@ -211,7 +211,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
         }
 
         [Fact]
-        public async Task CompanyAndIdentityFakesSaveWithNewIdsFromTheFileCountersCheckLoginsAndDelete()
+        public async Task CompanyAndIdentityFakesSaveNewRecordsWithIdsFromTheFileCountersUpdateSavedOnesCheckLoginsAndDelete()
         {
             using var folder = new SubstitutionFolder();
             folder.Write("AdminFiles/companies.xml", "<companies maxCompanyId=\"7\" maxCompanyNameResourceId=\"20\" maxCompanyPropResourceId=\"0\" " +
@@ -241,9 +241,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal(4, saved.RolesAreas[0].Id);
             Assert.Equal(6, saved.RolesAreas[0].NameResources[0].Id);
             Assert.Equal(10, saved.RolesAreas[0].Repositories[0].NameResources[0].Id);
+            saved.NameResources[0].Value = "Elbetix GmbH";
+            await companies.SaveAsync(None, saved);
             var listed = Assert.Single(await companies.EnumAsync(None));
             Assert.Equal(8, listed.Id);
-            Assert.Equal("Elbetix", listed.NameResources[0].Value);
+            Assert.Equal("Elbetix GmbH", listed.NameResources[0].Value);
             var listedArea = Assert.Single(await RolesAreaClientFactory.CreateInstance(null, Unreachable).EnumAsync(None));
             Assert.Equal(4, listedArea.Id);
             Assert.Equal(repository.Id, listedArea.Repositories[0].Id);
@@ -253,7 +255,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             var second = await identities.SaveAsync(None, new Identity { CompanyId = 8, Account = new Account { Login = "jones" } });
             Assert.Equal(42, first.Id);
             Assert.Equal(43, second.Id);
-            Assert.Equal(new[] { "smith", "jones" }, (await identities.EnumAsync(None)).Select(i => i.Account.Login));
+            first.Account.Login = "smythe";
+            await identities.SaveAsync(None, first);
+            Assert.Equal(new[] { "smythe", "jones" }, (await identities.EnumAsync(None)).Select(i => i.Account.Login));
             Assert.True(await identities.CheckLoginExistsAsync(None, "jones"));
             Assert.False(await identities.CheckLoginExistsAsync(None, "nobody"));
 

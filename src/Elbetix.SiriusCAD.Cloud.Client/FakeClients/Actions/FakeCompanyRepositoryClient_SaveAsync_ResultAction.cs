@@ -88,6 +88,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                     cancellationToken.ThrowIfCancellationRequested();
                     prj.Save(compFile);
                 }
+                else {
+                    var companyE = new XElement("company");
+                    company.ToXML(companyE);
+                    prj.Elements("company").First(e => (int?)e.Attribute("id") == company.Id).ReplaceWith(companyE);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    prj.Save(compFile);
+                }
 
                 return company;
             }).ConfigureAwait(false);

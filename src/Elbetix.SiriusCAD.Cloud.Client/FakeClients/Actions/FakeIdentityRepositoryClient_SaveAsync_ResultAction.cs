@@ -44,6 +44,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                     cancellationToken.ThrowIfCancellationRequested();
                     prj.Save(idFile);
                 }
+                else {
+                    var identityE = new XElement("identity");
+                    identity.ToXML(identityE);
+                    prj.Elements("identity").First(e => (int?)e.Attribute("id") == identity.Id).ReplaceWith(identityE);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    prj.Save(idFile);
+                }
 
                 return identity;
             }).ConfigureAwait(false);
