@@ -247,14 +247,14 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
         {
             IRolesAreaClient client = RolesAreaClientFactory.CreateInstance(null, Server.BaseUri);
 
-            client.AuthHeaderProvider = new LoginPasswordAuth(Login, Password);
+            client.AuthHeaderProvider = new CustomAuthHeaderProvider(Login, Password);
             Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Stand-in roles area");
             client.AuthHeaderProvider = new BearerAuthHeaderProvider(Server.Token);
             Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Stand-in roles area");
             Company company = await SaveCompanyAsync(NewCompany("Cyrillic"));
             string login = "иван-" + NewLogin();
             await Server.Authorized(IdentityRepositoryClientFactory.CreateInstance(null, Server.BaseUri)).SaveAsync(None, NewIdentity(company, login, "пароль", Text("en", "Ivan")));
-            client.AuthHeaderProvider = new LoginPasswordAuth(login, "пароль");
+            client.AuthHeaderProvider = new CustomAuthHeaderProvider(login, "пароль");
             Assert.Contains(await client.EnumAsync(None), a => a.NameResources[0].Value == "Cyrillic area");
             client.AuthHeaderProvider = new AnonymousAuthHeaderProvider();
             await Assert.ThrowsAsync<SecurityException>(() => client.EnumAsync(None));
@@ -281,7 +281,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             try
             {
-                info.AuthHeaderProvider = new LoginPasswordAuth(bob, "pw");
+                info.AuthHeaderProvider = new CustomAuthHeaderProvider(bob, "pw");
                 AvailableResources resources = await info.GetAvailableResourcesAsync(None);
                 Assert.Equal(("Acme GmbH", "Bob"), (resources.IdentityParams.CompanyName, resources.IdentityParams.EmployeeNickName));
                 RepositoryInfo listed = Assert.Single(resources.CDURepositoryRoles).RepositoryInfo;
@@ -289,7 +289,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
                 RepositoryInfo direct = await cdu.GetRepositoryInfoAsync(None);
                 Assert.Equal(("Bausteine", "Code units description"), (direct.Name, direct.Description));
 
-                info.AuthHeaderProvider = new LoginPasswordAuth(carl, "pw");
+                info.AuthHeaderProvider = new CustomAuthHeaderProvider(carl, "pw");
                 var ex = await Assert.ThrowsAsync<CloudOperationException>(() => info.GetAvailableResourcesAsync(None));
                 Assert.Null(ex.InnerException);
             }
@@ -356,22 +356,5 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             identity.Roles.Add(company.RolesAreas[0].Id.Value, new IdentityRoles { Roles = Role.CDURepoReader });
             return identity;
         }
-    }
-
-    /// <summary>Basic header with a login and password, as the CAD program sets it for a user account.</summary>
-    internal sealed class LoginPasswordAuth : BasicAuthHeaderProvider
-    {
-        private readonly string _login;
-        private readonly string _password;
-
-        public LoginPasswordAuth(string login, string password)
-        {
-            _login = login;
-            _password = password;
-        }
-
-        protected override string GetLogin() => _login;
-
-        protected override string GetPassword() => _password;
     }
 }
