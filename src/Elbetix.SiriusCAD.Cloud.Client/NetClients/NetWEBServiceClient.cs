@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
@@ -49,7 +48,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
             {
                 var reqStr = $"{request.Method}: {request.RequestUri}";
 
-                messageDTO jsonRes = new messageDTO() { Message = string.Empty }; ;
+                messageDTO jsonRes = new messageDTO() { Message = string.Empty };
                 if (response.Content != null)
                 {
                     try
