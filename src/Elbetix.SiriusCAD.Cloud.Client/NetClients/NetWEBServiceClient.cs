@@ -55,16 +55,16 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                     {
                         jsonRes = null;
                         var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                        byte[] b = new byte[stream.Length];
-                        stream.Read(b, 0, b.Length);
-                        string jsonStr = System.Text.Encoding.UTF8.GetString(b, 0, b.Length);
+                        byte[] buffer = new byte[stream.Length];
+                        stream.Read(buffer, 0, buffer.Length);
+                        string responseText = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
                         string mediaType = response.Content.Headers.ContentType.MediaType;
                         if (mediaType.Contains("json"))
                         {
                             try
                             {
-                                jsonRes = JsonConvert.DeserializeObject<messageDTO>(jsonStr);
+                                jsonRes = JsonConvert.DeserializeObject<messageDTO>(responseText);
                             }
                             catch
                             {
@@ -75,7 +75,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                          {
                              try
                              {
-                                 var element = XElement.Parse(jsonStr).Element("Message");
+                                 var element = XElement.Parse(responseText).Element("Message");
                                  jsonRes = new messageDTO() { Message = element.Value };
                              }
                              catch
@@ -84,7 +84,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                               }
                          }
                         
-                         if (jsonRes == null) { jsonRes = new messageDTO() { Message = jsonStr }; }
+                         if (jsonRes == null) { jsonRes = new messageDTO() { Message = responseText }; }
                     }
                     catch
                     {
