@@ -128,9 +128,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
             var client = new HttpClient(progressHandler, true);
             client.Timeout = TimeSpan.FromSeconds(600);
 
-            string basePath = $"{uri.ToString()}";
-
-            client.BaseAddress = new Uri(basePath);
+            client.BaseAddress = new Uri(uri.ToString());
 
             client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue()
             {
