@@ -77,11 +77,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(continueOnCapturedContext: false);
                 var buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, buffer.Length);
-                var s = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                var responseText = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
                 APIModel.AmRepositoryInfo jsonRes = null;
                 try
                 {
-                    jsonRes = JsonConvert.DeserializeObject<APIModel.AmRepositoryInfo>(s);
+                    jsonRes = JsonConvert.DeserializeObject<APIModel.AmRepositoryInfo>(responseText);
                 }
                 catch (Exception ex)
                 {
@@ -167,11 +167,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(continueOnCapturedContext: false);
                 var buffer = new byte[stream.Length];
                 stream.Read(buffer, 0, buffer.Length);
-                var s = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                var responseText = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
                 List<APIModel.AmCDUInfo> jsonRes = null;
                 try
                 {
-                    jsonRes = JsonConvert.DeserializeObject<List<APIModel.AmCDUInfo>>(s);
+                    jsonRes = JsonConvert.DeserializeObject<List<APIModel.AmCDUInfo>>(responseText);
                 }
                 catch (Exception ex)
                 {
