@@ -249,12 +249,12 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 // удалить файлы в тех папках, которые будут записаны
                 String[] dirFiles = Directory.GetFiles(destDir, "*.manifest", SearchOption.TopDirectoryOnly);
                 String sameDirManifest = null;
-                for (Int32 ei = 0; sameDirManifest == null && ei < dirFiles.Length; ++ei)
+                for (Int32 i = 0; sameDirManifest == null && i < dirFiles.Length; ++i)
                 {
                     try
                     {
-                        if (CDUInfo.FromFile(dirFiles[ei]).TypeId == typeId)
-                            sameDirManifest = dirFiles[ei];
+                        if (CDUInfo.FromFile(dirFiles[i]).TypeId == typeId)
+                            sameDirManifest = dirFiles[i];
                     }
                     catch
                     {
