@@ -480,7 +480,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 // Сформировать XElement из текста
                 XElement recvResult = XElement.Parse(
                     System.Text.Encoding.UTF8.GetString(
-                    recvBuff, bom ? bomOff : 0, recvBuff.Length - bomOff));
+                    recvBuff, bomOff, recvBuff.Length - bomOff));
 
                 if (Progress != null)
                 {

@@ -373,7 +373,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 
                 bool isUTF8BOM = buf.Length >= 3 && buf[0] == 0xEF && buf[1] == 0xBB && buf[2] == 0xBF;
                 int start = isUTF8BOM ? 3 : 0;
-                string result = System.Text.Encoding.UTF8.GetString(buf, isUTF8BOM ? start : 0, buf.Length - start);
+                string result = System.Text.Encoding.UTF8.GetString(buf, start, buf.Length - start);
 
                 XElement res = XElement.Parse(result);
 
