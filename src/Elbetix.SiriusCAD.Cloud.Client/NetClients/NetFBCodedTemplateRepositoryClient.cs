@@ -407,7 +407,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         /// Получить XML-код кодированного функционального блока из репозитария
         /// </summary>
         /// <param name="cancellationToken">Токен, который может служить для отмены выполнения асинхронной операции</param>
-        /// <returns>Задача типа <see cref="List"/></returns>
+        /// <returns>Задача типа <see cref="XElement"/></returns>
         /// <exception cref="CloudOperationException">Ошибка выполнения операции</exception>
         /// <exception cref="SecurityException">Недостаточно прав</exception>
         /// <exception cref="RepositoryException">Ошибка хранилища</exception>
