@@ -120,7 +120,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
-        if ((HttpStatusCode)422 == response.StatusCode)
+        if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
         }
@@ -208,7 +208,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
-        if ((HttpStatusCode)422 == response.StatusCode)
+        if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
         }
@@ -271,7 +271,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
-        if ((HttpStatusCode)422 == response.StatusCode)
+        if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
         }
