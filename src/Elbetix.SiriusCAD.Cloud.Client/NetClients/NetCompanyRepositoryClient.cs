@@ -159,7 +159,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 				Log.DebugFormat("Ответ: {0}", response.StatusCode);
 				if(Progress != null)
 					Progress.Report(new List <string> { MsgStrings.ResponseOkProgressMsg });
-				if((System.Net.HttpStatusCode)422 == response.StatusCode)
+				if(HttpStatusCode.UnprocessableEntity == response.StatusCode)
 					throw new InconsistentException(string.Format(MsgStrings.InconsistentArgumentData, "company"));
 				if(HttpStatusCode.Conflict == response.StatusCode)
 					throw new ObjectExpiredException(MsgStrings.ObjectExpired);
@@ -261,7 +261,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 				Log.DebugFormat("Ответ: {0}", response.StatusCode);
 				if(Progress != null)
 					Progress.Report(new List <string> { MsgStrings.ResponseOkProgressMsg });
-				if((System.Net.HttpStatusCode)422 == response.StatusCode)
+				if(HttpStatusCode.UnprocessableEntity == response.StatusCode)
 					throw new InconsistentException(string.Format(MsgStrings.InconsistentArgumentData, "company"));
 				if(response.StatusCode == System.Net.HttpStatusCode.NotFound)
 					throw new NotFoundException(string.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
