@@ -52,22 +52,22 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         byte[] bodyBytes = new byte[stream.Length];
         stream.Read(bodyBytes, 0, bodyBytes.Length);
         string body = Encoding.UTF8.GetString(bodyBytes, 0, bodyBytes.Length);
-        AmIdentity[] identity = null;
+        AmIdentity[] amIdentities = null;
         try
         {
-          identity = JsonConvert.DeserializeObject<AmIdentity[]>(body);
+          amIdentities = JsonConvert.DeserializeObject<AmIdentity[]>(body);
         }
         catch (Exception ex)
         {
           throw new CloudOperationException(String.Format(MsgStrings.ResponseContentBadFormat, reqStr), ex);
         }
-        if (identity == null)
+        if (amIdentities == null)
         {
           throw new CloudOperationException(String.Format(MsgStrings.ResponseContentBadFormat, reqStr));
         }
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
         List<Identity> result = new List<Identity>();
-        foreach (AmIdentity amIdentity in identity)
+        foreach (AmIdentity amIdentity in amIdentities)
         {
           result.Add(amIdentity.GetModel());
         }
