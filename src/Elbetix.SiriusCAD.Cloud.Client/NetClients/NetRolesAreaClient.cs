@@ -65,13 +65,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(continueOnCapturedContext: false);
                 byte[] buf = new byte[stream.Length];
                 stream.Read(buf, 0, buf.Length);
-                string result = System.Text.Encoding.UTF8.GetString(buf, 0, buf.Length);
+                string respString = System.Text.Encoding.UTF8.GetString(buf, 0, buf.Length);
 
                 AmRolesArea[] jsonRes = null;
 
                 try
                 {
-                    jsonRes = JsonConvert.DeserializeObject<AmRolesArea[]>(result);
+                    jsonRes = JsonConvert.DeserializeObject<AmRolesArea[]>(respString);
                 }
                 catch (Exception ex)
                 {
