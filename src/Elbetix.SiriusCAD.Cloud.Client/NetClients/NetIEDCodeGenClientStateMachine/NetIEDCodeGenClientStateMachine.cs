@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Runtime.CompilerServices;
 using System.IO;
-using System.Text;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
