@@ -90,7 +90,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
                 {
                     if (progressTimer != null)
                     {
-                        progressTimer.Change(-1, -1);
+                        progressTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         progressTimer.Dispose();
                     }
                 }
