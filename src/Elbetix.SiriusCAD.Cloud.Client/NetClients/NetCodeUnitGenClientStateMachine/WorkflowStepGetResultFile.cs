@@ -96,22 +96,21 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
                 {
                     Directory.CreateDirectory(targetDir);
                 }
-                var readTask = response.Content.ReadAsStreamAsync();
-                var stream = await readTask;
+                var stream = await response.Content.ReadAsStreamAsync();
                 using var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 byte[] buffer = new byte[32768];
-                int n_from_stream = 0;
-                int n_with_error = 0;
+                int n = 0;
+                int fileSize = 0;
                 do
                 {
-                    n_from_stream = stream.Read(buffer, 0, buffer.Length);
-                    n_with_error += n_from_stream;
-                    if (n_from_stream > 0)
+                    n = stream.Read(buffer, 0, buffer.Length);
+                    fileSize += n;
+                    if (n > 0)
                     {
-                        fileStream.Write(buffer, 0, n_from_stream);
+                        fileStream.Write(buffer, 0, n);
                     }
                 }
-                while (n_from_stream > 0);
+                while (n > 0);
 
             }).ConfigureAwait(false);
 
