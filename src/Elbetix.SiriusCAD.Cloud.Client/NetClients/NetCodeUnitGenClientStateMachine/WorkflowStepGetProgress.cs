@@ -37,8 +37,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
                 throw new CloudOperationException(string.Format(MsgStrings.ResponseContentNull, reqStr));
             }
 
-            var readTask = response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            Stream s_res = await readTask;
+            Stream s_res = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             byte[] b_res = new byte[s_res.Length];
             s_res.Read(b_res, 0, b_res.Length);
             string str_res = Encoding.UTF8.GetString(b_res, 0, b_res.Length);
@@ -48,9 +47,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
             {
                 jsonRes = JsonConvert.DeserializeObject<AmProgress>(str_res);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                throw new CloudOperationException(string.Format(MsgStrings.ResponseContentBadFormat, reqStr), ex2);
+                throw new CloudOperationException(string.Format(MsgStrings.ResponseContentBadFormat, reqStr), ex);
             }
             if (jsonRes == null)
             {

@@ -41,10 +41,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
                 throw new CloudOperationException(string.Format(MsgStrings.ResponseContentNull, reqStr));
             }
 
-            var readTask = response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            var str = await readTask;
-            byte[] b_res = new byte[str.Length];
-            str.Read(b_res, 0, b_res.Length);
+            var s_res = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+            byte[] b_res = new byte[s_res.Length];
+            s_res.Read(b_res, 0, b_res.Length);
             string str_res = Encoding.UTF8.GetString(b_res, 0, b_res.Length);
 
             AmResult am = null;
@@ -52,9 +51,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
             {
                 am = JsonConvert.DeserializeObject<AmResult>(str_res);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                throw new CloudOperationException(string.Format(MsgStrings.ResponseContentBadFormat, reqStr), ex2);
+                throw new CloudOperationException(string.Format(MsgStrings.ResponseContentBadFormat, reqStr), ex);
             }
             if (am == null)
             {
