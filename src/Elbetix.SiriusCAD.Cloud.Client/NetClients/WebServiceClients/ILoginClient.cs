@@ -7,10 +7,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client
     public interface ILoginClient : IWEBServiceClient
     {
         Task<string> LoginAsync(CancellationToken cancellationToken, int? duration);
-        Task<string> LoginEmployeeAsync
-
-
-   (CancellationToken cancellationToken, string login, string password, int? duration);
+        Task<string> LoginEmployeeAsync(CancellationToken cancellationToken, string login, string password, int? duration);
 
     }
 }
