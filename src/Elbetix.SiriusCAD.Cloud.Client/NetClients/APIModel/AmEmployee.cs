@@ -59,7 +59,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel
                 defaultLang = model.DefaultLang,
                 recVersion = model.RecVersion,
             };
-            List<AmLocalStringItem> nknl = new List<AmLocalStringItem>();
+            List<AmLocalStringItem> nickNameItems = new List<AmLocalStringItem>();
             foreach (LocalStringItem st in model.NickNameResources)
             {
                 AmLocalStringItem si = new AmLocalStringItem()
@@ -69,11 +69,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel
                     value = st.Value,
                     recVersion = st.RecVersion
                 };
-                nknl.Add(si);
+                nickNameItems.Add(si);
             }
-            e.nickNameResources = nknl.ToArray();
+            e.nickNameResources = nickNameItems.ToArray();
 
-            List<AmLocalPropertyItem> propl = new List<AmLocalPropertyItem>();
+            List<AmLocalPropertyItem> propItems = new List<AmLocalPropertyItem>();
             foreach (LocalPropertyItem sp in model.PropResources)
             {
                 AmLocalPropertyItem spi = new AmLocalPropertyItem()
@@ -84,9 +84,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel
                     value = sp.Value,
                     recVersion = sp.RecVersion
                 };
-                propl.Add(spi);
+                propItems.Add(spi);
             }
-            e.propResources = propl.ToArray();
+            e.propResources = propItems.ToArray();
             return e;
         }
     }
