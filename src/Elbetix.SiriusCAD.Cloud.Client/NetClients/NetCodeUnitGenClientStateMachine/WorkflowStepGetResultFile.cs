@@ -22,7 +22,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClientStateMac
 
             int idx = Env.ResultDataLoadingIndex++;
             int id = Env.Result.resultData[idx].id;
-            string name = Env.Result.resultData[idx].name;
             string fileName = Env.Result.resultData[idx].fileName;
             string fileDir = string.Empty;
             if (!string.IsNullOrEmpty(Env.Result.resultData[idx].fileDir))

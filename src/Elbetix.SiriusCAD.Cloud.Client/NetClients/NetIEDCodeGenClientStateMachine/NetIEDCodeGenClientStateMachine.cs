@@ -199,7 +199,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.NetIEDCodeGenClientStateMach
 
             int curIndex = Env.ResultDataLoadingIndex++;
             int fileId = Env.Result.resultData[curIndex].id;
-            string name = Env.Result.resultData[curIndex].name;
             string fileName = Env.Result.resultData[curIndex].fileName;
             string fileDir = string.Empty;
             if (!string.IsNullOrEmpty(Env.Result.resultData[curIndex].fileDir))
