@@ -37,11 +37,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             {
                                 (a as FakeIEDCodeGenClient_CompileAsync_ResultAction).SourceDir = sourceDir;
                                 (a as FakeIEDCodeGenClient_CompileAsync_ResultAction).ResultDir = resultDir;
-                                var rr = await (a as FakeIEDCodeGenClient_CompileAsync_ResultAction).RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeIEDCodeGenClient.CompileAsync() done");

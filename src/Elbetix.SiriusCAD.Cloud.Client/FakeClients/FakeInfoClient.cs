@@ -30,7 +30,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeInfoClient.GetAvailableResourcesAsync() done");
@@ -62,7 +62,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeInfoClient.GetVersionInfoAsync() done");

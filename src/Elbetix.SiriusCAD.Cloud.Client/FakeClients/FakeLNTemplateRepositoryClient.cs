@@ -67,7 +67,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeLNTemplateRepositoryClient.EnumMembersAsync() done");
@@ -102,7 +102,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeLNTemplateRepositoryClient.GetLNTemplateAsync() done");
@@ -134,7 +134,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeLNTemplateRepositoryClient.GetRepositoryInfoAsync() done");

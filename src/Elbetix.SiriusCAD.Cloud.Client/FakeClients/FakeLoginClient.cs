@@ -29,7 +29,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeLoginClient.LoginAsync() done");
@@ -61,7 +61,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                             }
                             else
                             {
-                                var rr = await a.RunAsync(cancellationToken);
+                                await a.RunAsync(cancellationToken);
                             }
                         }
                         Log.Info("FakeLoginClient.LoginEmployeeAsync() done");
