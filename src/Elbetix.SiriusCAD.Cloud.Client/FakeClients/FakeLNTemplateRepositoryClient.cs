@@ -27,13 +27,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
 
             try
             {
-                var attr = element.Element(@"LNTSourceDir");
-                if (attr == null)
+                var lntSourceDirElement = element.Element(@"LNTSourceDir");
+                if (lntSourceDirElement == null)
                 {
                     throw new SubstitutionException(string.Format(@"Error substitution file loading: {0} <LNTSourceDir> required",
                         GetXElementPath(element)));
                 }
-                this.LNTSourceDir = attr.Value;
+                this.LNTSourceDir = lntSourceDirElement.Value;
 
                 base.FromXML(element);
             }
