@@ -74,17 +74,17 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
                         var qa = eact.Elements(@"action");
                         foreach (var a in qa)
                         {
-                            var attritem = a.Attribute(@"type");
-                            if (attritem == null) 
+                            var attrtype = a.Attribute(@"type");
+                            if (attrtype == null) 
                             {
                                 throw new SubstitutionException(string.Format(@"Error substitution file loading: {0} [type] required",
                                     GetXElementPath(a)));
                             }
-                            var tp = Type.GetType(attritem.Value);
+                            var tp = Type.GetType(attrtype.Value);
                             if (null == tp)
                             {
                                 throw new SubstitutionException(string.Format(@"Error substitution file loading: {0}, type ""{1}"" is not valid",
-                                    GetXElementPath(a),attritem.Value));
+                                    GetXElementPath(a),attrtype.Value));
                             }
                             var act = (WorkflowAction)Activator.CreateInstance(tp);
                             act.Owner = this;
