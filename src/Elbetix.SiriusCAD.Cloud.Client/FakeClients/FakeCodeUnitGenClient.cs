@@ -11,7 +11,7 @@ using Elbetix.SiriusCAD.Cloud.Client.Substitution;
 namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
 {
     /// <summary>
-    /// Задает фейковый объект ICodeGenClient
+    /// Задает фейковый объект ICodeUnitGenClient
     /// </summary>
     public class FakeCodeUnitGenClient : FakeWEBServiceClient, ICodeUnitGenClient
     {
