@@ -51,7 +51,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                     }
                     foreach(var itemPr in company.PropResources) {
                         maxCompanyPropResourceId++;
-                        ((LocalStringItem)itemPr).Id = maxCompanyPropResourceId;
+                        itemPr.Id = maxCompanyPropResourceId;
                     }
                     foreach(var ra in company.RolesAreas) {
                         maxRolesAreaId++;
