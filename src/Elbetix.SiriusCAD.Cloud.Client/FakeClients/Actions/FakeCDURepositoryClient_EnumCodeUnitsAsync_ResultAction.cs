@@ -29,8 +29,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
             return await Task.Run(async () =>
                 {
                     var cdu = new FileSysCDURepository(System.IO.Path.Combine(this.RepositoriesDir,this.RepositoryId.ToString()));
-                    var r = await cdu.EnumCodeUnitsAsync(cancellationToken);
-                    this.Result = r;
+                    this.Result = await cdu.EnumCodeUnitsAsync(cancellationToken);
                     return this.Result;
                 })
                 .ConfigureAwait(false);
