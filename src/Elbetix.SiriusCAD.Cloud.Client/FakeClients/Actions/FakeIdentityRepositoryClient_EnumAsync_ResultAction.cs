@@ -34,10 +34,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    var Identitie = new Identity();
-                    Identitie.FromXML(element);
+                    var identity = new Identity();
+                    identity.FromXML(element);
 
-                    result.Add(Identitie);
+                    result.Add(identity);
                 }
 
                 return result;
