@@ -56,10 +56,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
                     using (var fs = new FileStream(core1CidTargetPath, FileMode.CreateNew, FileAccess.Write))
                     {
                         var rnd = new Random(DateTime.Now.Millisecond);
-                        var Total = rnd.Next(70000, 100000);
+                        var total = rnd.Next(70000, 100000);
 
-                        var nblocks = Total / 4096;
-                        var lastLbockLen = Total % 4096;
+                        var nblocks = total / 4096;
+                        var lastBlockLen = total % 4096;
                         var blk = new byte[4096];
 
                         for (int i = 0; i < nblocks; i++)
@@ -68,7 +68,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
                             fs.Write(blk, 0, 4096);
                         }
                         rnd.NextBytes(blk);
-                        fs.Write(blk, 0, lastLbockLen);
+                        fs.Write(blk, 0, lastBlockLen);
                     }
 
                     // Core2
@@ -85,10 +85,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
                     using (var fs = new FileStream(core2CidTargetPath, FileMode.CreateNew, FileAccess.Write))
                     {
                         var rnd = new Random(DateTime.Now.Millisecond);
-                        var Total = rnd.Next(150000, 250000);
+                        var total = rnd.Next(150000, 250000);
 
-                        var nblocks = Total / 4096;
-                        var lastLbockLen = Total % 4096;
+                        var nblocks = total / 4096;
+                        var lastBlockLen = total % 4096;
                         var blk = new byte[4096];
 
                         for (int i = 0; i < nblocks; i++)
@@ -97,7 +97,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
                             fs.Write(blk, 0, 4096);
                         }
                         rnd.NextBytes(blk);
-                        fs.Write(blk, 0, lastLbockLen);
+                        fs.Write(blk, 0, lastBlockLen);
                     }
 
                     // Add signature
