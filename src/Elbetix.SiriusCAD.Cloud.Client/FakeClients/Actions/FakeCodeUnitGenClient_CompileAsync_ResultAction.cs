@@ -102,14 +102,14 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                         var rnd = new Random(DateTime.Now.Millisecond);
                         int length = rnd.Next(50000, 150000);
                         int blocks = length / 4096;
-                        int reminder = length % 4096;
+                        int remainder = length % 4096;
                         byte[] buffer = new byte[4096];
                         for(int i=0;i<blocks;i++) {
                             rnd.NextBytes(buffer);
                             cduFile.Write(buffer, 0, 4096);
                         }
                         rnd.NextBytes(buffer);
-                        cduFile.Write(buffer, 0, reminder);
+                        cduFile.Write(buffer, 0, remainder);
                     }
                     return id;
                 }
