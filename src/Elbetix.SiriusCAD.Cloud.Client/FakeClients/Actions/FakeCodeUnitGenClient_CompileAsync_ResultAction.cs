@@ -130,11 +130,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         }
 
         XElement openProjectFile(string sourceDir) {
-            var dir = Directory.GetFiles(sourceDir, "*.s4f");
-            if(1 != dir.Length) {
+            var projectFiles = Directory.GetFiles(sourceDir, "*.s4f");
+            if(1 != projectFiles.Length) {
                 throw new NotFoundException(String.Format("Project file in \"{0}\" not found", sourceDir));
             }
-            return XElement.Load(dir[0]);
+            return XElement.Load(projectFiles[0]);
         }
 
         XElement createManifest(Guid typeId, string defaultLang, string lnClass, List<localItem> displayNameItems, int issuer, bool deprecated, bool studentMode,XElement scl) {
