@@ -26,12 +26,12 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                     return null;
                 }
 
-                List<AmDAIDCollectionItem> retObj;
+                List<AmDAIDCollectionItem> collectionItems;
                 using (StreamReader file = new StreamReader(FakeCollectionJsonPath)) {
-                    retObj = JsonConvert.DeserializeObject<List<AmDAIDCollectionItem>>(file.ReadToEnd());
+                    collectionItems = JsonConvert.DeserializeObject<List<AmDAIDCollectionItem>>(file.ReadToEnd());
                 }
 
-                return retObj;
+                return collectionItems;
             }).ConfigureAwait(false);
         }
     }
