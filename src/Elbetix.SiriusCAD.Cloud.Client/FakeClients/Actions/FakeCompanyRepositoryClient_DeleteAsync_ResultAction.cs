@@ -17,13 +17,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
                 var compFile = Path.Combine(AdminFilesPath, "companies.xml");
-                var prj = XElement.Load(compFile);
-                var itemE = prj.Elements("company").FirstOrDefault(e => (int?)e.Attribute("id") == id);
+                var companiesE = XElement.Load(compFile);
+                var itemE = companiesE.Elements("company").FirstOrDefault(e => (int?)e.Attribute("id") == id);
                 if(itemE == null)
                     throw new NotFoundException(string.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
                 itemE.Remove();
                 cancellationToken.ThrowIfCancellationRequested();
-                prj.Save(compFile);
+                companiesE.Save(compFile);
                 return (object)null;
             }).ConfigureAwait(false);
         }

@@ -18,8 +18,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                 var outlist = new List<Company>();
 
                 var compFile = Path.Combine(AdminFilesPath, "companies.xml");
-                var prj = XElement.Load(compFile);
-                foreach(var itemE in prj.Elements("company")) {
+                var companiesE = XElement.Load(compFile);
+                foreach(var itemE in companiesE.Elements("company")) {
                     cancellationToken.ThrowIfCancellationRequested();
                     var item = new Company();
                     item.FromXML(itemE);

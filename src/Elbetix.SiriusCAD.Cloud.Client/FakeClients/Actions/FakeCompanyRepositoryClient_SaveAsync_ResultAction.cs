@@ -20,22 +20,22 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                 if(company == null)
                     throw new ArgumentNullException("company is null");
                 var compFile = Path.Combine(AdminFilesPath, "companies.xml");
-                var prj = XElement.Load(compFile);
+                var companiesE = XElement.Load(compFile);
                 var items = new List<Company>();
-                foreach(var itemE in prj.Elements("company")) {
+                foreach(var itemE in companiesE.Elements("company")) {
                     cancellationToken.ThrowIfCancellationRequested();
                     var item = new Company();
                     item.FromXML(itemE);
                     items.Add(item);
                 }
-                var maxCompanyId = int.Parse(prj.Attribute("maxCompanyId").Value);
-                var maxCompanyNameResourceId = int.Parse(prj.Attribute("maxCompanyNameResourceId").Value);
-                var maxCompanyPropResourceId = int.Parse(prj.Attribute("maxCompanyPropResourceId").Value);
-                var maxRolesAreaId = int.Parse(prj.Attribute("maxRolesAreaId").Value);
-                var maxRolesAreaNameResourceId = int.Parse(prj.Attribute("maxRolesAreaNameResourceId").Value);
-                var maxRolesAreaDescResourceId = int.Parse(prj.Attribute("maxRolesAreaDescResourceId").Value);
-                var maxRepositoryNameResourceId = int.Parse(prj.Attribute("maxRepositoryNameResourceId").Value);
-                var maxRepositoryDescResourceId = int.Parse(prj.Attribute("maxRepositoryDescResourceId").Value);
+                var maxCompanyId = int.Parse(companiesE.Attribute("maxCompanyId").Value);
+                var maxCompanyNameResourceId = int.Parse(companiesE.Attribute("maxCompanyNameResourceId").Value);
+                var maxCompanyPropResourceId = int.Parse(companiesE.Attribute("maxCompanyPropResourceId").Value);
+                var maxRolesAreaId = int.Parse(companiesE.Attribute("maxRolesAreaId").Value);
+                var maxRolesAreaNameResourceId = int.Parse(companiesE.Attribute("maxRolesAreaNameResourceId").Value);
+                var maxRolesAreaDescResourceId = int.Parse(companiesE.Attribute("maxRolesAreaDescResourceId").Value);
+                var maxRepositoryNameResourceId = int.Parse(companiesE.Attribute("maxRepositoryNameResourceId").Value);
+                var maxRepositoryDescResourceId = int.Parse(companiesE.Attribute("maxRepositoryDescResourceId").Value);
                 var hasId = false;
                 if(company.Id.HasValue) {
                     if(items.Any(item => item.Id == company.Id))
@@ -76,24 +76,24 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                         }
                     }
                     company.ToXML(companyE);
-                    prj.Add(companyE);
-                    prj.Attribute("maxCompanyId").Value = maxCompanyId.ToString();
-                    prj.Attribute("maxCompanyNameResourceId").Value = maxCompanyNameResourceId.ToString();
-                    prj.Attribute("maxCompanyPropResourceId").Value = maxCompanyPropResourceId.ToString();
-                    prj.Attribute("maxRolesAreaId").Value = maxRolesAreaId.ToString();
-                    prj.Attribute("maxRolesAreaNameResourceId").Value = maxRolesAreaNameResourceId.ToString();
-                    prj.Attribute("maxRolesAreaDescResourceId").Value = maxRolesAreaDescResourceId.ToString();
-                    prj.Attribute("maxRepositoryNameResourceId").Value = maxRepositoryNameResourceId.ToString();
-                    prj.Attribute("maxRepositoryDescResourceId").Value = maxRepositoryDescResourceId.ToString();
+                    companiesE.Add(companyE);
+                    companiesE.Attribute("maxCompanyId").Value = maxCompanyId.ToString();
+                    companiesE.Attribute("maxCompanyNameResourceId").Value = maxCompanyNameResourceId.ToString();
+                    companiesE.Attribute("maxCompanyPropResourceId").Value = maxCompanyPropResourceId.ToString();
+                    companiesE.Attribute("maxRolesAreaId").Value = maxRolesAreaId.ToString();
+                    companiesE.Attribute("maxRolesAreaNameResourceId").Value = maxRolesAreaNameResourceId.ToString();
+                    companiesE.Attribute("maxRolesAreaDescResourceId").Value = maxRolesAreaDescResourceId.ToString();
+                    companiesE.Attribute("maxRepositoryNameResourceId").Value = maxRepositoryNameResourceId.ToString();
+                    companiesE.Attribute("maxRepositoryDescResourceId").Value = maxRepositoryDescResourceId.ToString();
                     cancellationToken.ThrowIfCancellationRequested();
-                    prj.Save(compFile);
+                    companiesE.Save(compFile);
                 }
                 else {
                     var companyE = new XElement("company");
                     company.ToXML(companyE);
-                    prj.Elements("company").First(e => (int?)e.Attribute("id") == company.Id).ReplaceWith(companyE);
+                    companiesE.Elements("company").First(e => (int?)e.Attribute("id") == company.Id).ReplaceWith(companyE);
                     cancellationToken.ThrowIfCancellationRequested();
-                    prj.Save(compFile);
+                    companiesE.Save(compFile);
                 }
 
                 return company;
