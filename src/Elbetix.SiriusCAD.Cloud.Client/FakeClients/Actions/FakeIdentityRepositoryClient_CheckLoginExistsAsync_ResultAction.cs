@@ -16,8 +16,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
 
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
-                var prj = XElement.Load(Path.Combine(AdminFilesPath, "Identities.xml"));
-                return prj.Elements("identity").Any(e => (string)e.Element("account")?.Attribute("login") == login);
+                var identitiesE = XElement.Load(Path.Combine(AdminFilesPath, "Identities.xml"));
+                return identitiesE.Elements("identity").Any(e => (string)e.Element("account")?.Attribute("login") == login);
             }).ConfigureAwait(false);
         }
     }

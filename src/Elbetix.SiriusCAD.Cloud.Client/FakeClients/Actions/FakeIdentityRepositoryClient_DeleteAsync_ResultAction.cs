@@ -18,13 +18,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
                 var idFile = Path.Combine(AdminFilesPath, "Identities.xml");
-                var prj = XElement.Load(idFile);
-                var itemE = prj.Elements("identity").FirstOrDefault(e => (int?)e.Attribute("id") == id);
+                var identitiesE = XElement.Load(idFile);
+                var itemE = identitiesE.Elements("identity").FirstOrDefault(e => (int?)e.Attribute("id") == id);
                 if(itemE == null)
                     throw new NotFoundException(string.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
                 itemE.Remove();
                 cancellationToken.ThrowIfCancellationRequested();
-                prj.Save(idFile);
+                identitiesE.Save(idFile);
                 return (object)null;
             }).ConfigureAwait(false);
         }

@@ -20,15 +20,15 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                 if(identity == null)
                     throw new ArgumentNullException("identity is null");
                 var idFile = Path.Combine(AdminFilesPath, "Identities.xml");
-                var prj = XElement.Load(idFile);
+                var identitiesE = XElement.Load(idFile);
                 var items = new List<Identity>();
-                foreach(var itemE in prj.Elements("identity")) {
+                foreach(var itemE in identitiesE.Elements("identity")) {
                     cancellationToken.ThrowIfCancellationRequested();
                     var item = new Identity();
                     item.FromXML(itemE);
                     items.Add(item);
                 }
-                var maxId = int.Parse(prj.Attribute("companyId").Value);
+                var maxId = int.Parse(identitiesE.Attribute("companyId").Value);
                 var hasId = false;
                 if(identity.Id.HasValue) {
                     if(items.Any(item => item.Id == identity.Id))
@@ -39,17 +39,17 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
                     maxId++;
                     identity.Id = maxId;
                     identity.ToXML(identityE);
-                    prj.Add(identityE);
-                    prj.Attribute("companyId").Value = maxId.ToString();
+                    identitiesE.Add(identityE);
+                    identitiesE.Attribute("companyId").Value = maxId.ToString();
                     cancellationToken.ThrowIfCancellationRequested();
-                    prj.Save(idFile);
+                    identitiesE.Save(idFile);
                 }
                 else {
                     var identityE = new XElement("identity");
                     identity.ToXML(identityE);
-                    prj.Elements("identity").First(e => (int?)e.Attribute("id") == identity.Id).ReplaceWith(identityE);
+                    identitiesE.Elements("identity").First(e => (int?)e.Attribute("id") == identity.Id).ReplaceWith(identityE);
                     cancellationToken.ThrowIfCancellationRequested();
-                    prj.Save(idFile);
+                    identitiesE.Save(idFile);
                 }
 
                 return identity;
