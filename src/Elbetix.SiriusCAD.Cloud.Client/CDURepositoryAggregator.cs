@@ -38,13 +38,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client
                 CDURepositoryAggregator res = new CDURepositoryAggregator();
 
                 //Подключение локальных БД
-                foreach (var locationUri in repList)
+                foreach (var repositoryDir in repList)
                 {
                     FileSysCDURepository cdRep = null;
                     bool fail = false;
                     try
                     {
-                        cdRep = new FileSysCDURepository(locationUri);
+                        cdRep = new FileSysCDURepository(repositoryDir);
                     }
                     catch
                     {
@@ -57,7 +57,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client
                     {
                         //Удаляем файл-коллекцию из настроек, если он недоступен
                         var conf = UserConfigStore.Create();
-                        var index = conf.FileSysCDURepositories.FindIndex(x => x == locationUri);
+                        var index = conf.FileSysCDURepositories.FindIndex(x => x == repositoryDir);
                         if (index >= 0)
                             conf.FileSysCDURepositories.RemoveAt(index);
                         conf.Save();
