@@ -82,9 +82,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client {
 
       appender.Layout = new PatternLayout("%date{HH:mm:ss:fff} %level %logger - %message%newline");
       appender.DatePattern = "'log_'dd-MM-yyyy'.txt'";
-      var loggFile = _logDir;
-      if (!loggFile.EndsWith(Path.DirectorySeparatorChar.ToString())) loggFile += Path.DirectorySeparatorChar;
-      appender.File = loggFile;
+      var logFile = _logDir;
+      if (!logFile.EndsWith(Path.DirectorySeparatorChar.ToString())) logFile += Path.DirectorySeparatorChar;
+      appender.File = logFile;
       appender.AppendToFile = true;
       appender.RollingStyle = RollingFileAppender.RollingMode.Date;
       appender.MaxSizeRollBackups = _maxSizeRollBackups;
