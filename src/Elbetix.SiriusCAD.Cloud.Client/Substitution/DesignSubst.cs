@@ -114,16 +114,16 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Substitution
                         throw new SubstitutionException(string.Format(@"Error substitution file loading: {0} [type] required",
                             GetXElementPath(eFake)));
                     }
-                    var tp = typeof(FakeWEBServiceClient).Assembly.GetType(attrType.Value);
-                    if (tp == null || !typeof(FakeWEBServiceClient).IsAssignableFrom(tp))
+                    var fakeType = typeof(FakeWEBServiceClient).Assembly.GetType(attrType.Value);
+                    if (fakeType == null || !typeof(FakeWEBServiceClient).IsAssignableFrom(fakeType))
                     {
                         throw new SubstitutionException(string.Format(@"Error substitution file loading: {0}, type ""{1}"" is not valid",
                             GetXElementPath(eFake), attrType.Value));
                     }
-                    var fake = (FakeWEBServiceClient)Activator.CreateInstance(tp);
+                    var fake = (FakeWEBServiceClient)Activator.CreateInstance(fakeType);
                     fake.SubstBaseDir = SubstBaseDir;
                     fake.FromXML(eFake);
-                    result.FakeClients.Add(tp.FullName, fake);
+                    result.FakeClients.Add(fakeType.FullName, fake);
                 }
 
                 Log.InfoFormat(@"DesignSubst.LoadFromFile({0}) done: FakeEnabled={1}, {2} fake clients",
