@@ -389,7 +389,7 @@ namespace CloudServer
 
                 var identityParams = new AmIdentityParams
                 {
-                    identityKind = default(IdentityKind),
+                    identityKind = IdentityKind.None,
                     id = identityId,
                     identityBehFlags = identity.behaviorFlags,
                     employeeId = identity.employee?.id ?? 0,
