@@ -149,9 +149,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                     repositoryNameResource,
                     repositoryDescResource);
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (SecurityException se)
@@ -301,9 +301,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 
                 return resultList;
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (SecurityException se)
@@ -386,9 +386,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 
                 return res;
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (SecurityException se)

@@ -99,9 +99,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 Log.Error(oce.Message, oce);
                 throw;
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (SecurityException se)
@@ -189,9 +189,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 Log.Error(oce.Message, oce);
                 throw;
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (SecurityException se)

@@ -109,9 +109,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 Log.Error(se.Message, se);
                 throw;
             }
-            catch (CloudOperationException etm)
+            catch (CloudOperationException ex)
             {
-                Log.Error(etm.Message, etm);
+                Log.Error(ex.Message, ex);
                 throw;
             }
             catch (Exception ex)
