@@ -21,7 +21,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         public ICodeGenResultHandler ResultHandler { get; set; }
 
         // Domain model results XML file of code units
-        public string AmResDir { get; set; }
+        public string AmResFilePath { get; set; }
 
         /// <summary>
         /// Run action
@@ -29,7 +29,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
         /// <returns></returns>
         public override async Task<object> RunAsync(CancellationToken cancellationToken) {
             return await Task.Run(() => {
-                var result = XElement.Load(AmResDir);
+                var result = XElement.Load(AmResFilePath);
                 var amresult = new AmResult();
                 amresult.FromXML(result);
                 ResultHandler.HandleResult(amresult);
@@ -44,7 +44,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions {
             }
             try {
                 var amResFileName = element.Element("amResFileName").Value;
-                AmResDir = Path.Combine(Elbetix.SiriusCAD.Cloud.Client.Substitution.DesignSubst.SubstBaseDir, "FakeCodeUnitGenClient", amResFileName);
+                AmResFilePath = Path.Combine(Elbetix.SiriusCAD.Cloud.Client.Substitution.DesignSubst.SubstBaseDir, "FakeCodeUnitGenClient", amResFileName);
             }
             catch(Exception exc) {
                 throw new SubstitutionException(exc.Message, exc);
