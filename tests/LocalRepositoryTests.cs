@@ -55,6 +55,11 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             var destDir = folder.CreateDir("dest");
 
             await repository.GetCodeUnitAsync(None, typeId, destDir, false);
+            File.WriteAllText(Path.Combine(destDir, "Breaker_XCBR.manifest"), $"<manifest typeId=\"{Guid.NewGuid()}\" />");
+            await Assert.ThrowsAsync<RepositoryException>(() => repository.GetCodeUnitAsync(None, typeId, destDir, true));
+            Assert.Equal("breaker code", File.ReadAllText(Path.Combine(destDir, typeId + ".cdu")));
+            File.Delete(Path.Combine(destDir, "Breaker_XCBR.manifest"));
+            await repository.GetCodeUnitAsync(None, typeId, destDir, true);
             await repository.GetCodeUnitAsync(None, typeId, destDir, true);
 
             Assert.Equal(new[] { "Breaker_XCBR.cdu", "Breaker_XCBR.manifest" },

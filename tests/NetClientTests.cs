@@ -155,6 +155,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal(new[] { typeId + ".cdu", typeId + ".manifest" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(File.ReadAllText(manifest), File.ReadAllText(Path.Combine(target, typeId + ".manifest")));
             Assert.Equal("body 1", File.ReadAllText(Path.Combine(target, typeId + ".cdu")));
+            WriteCodeUnit(target, "Breaker_XCBR", Guid.NewGuid(), "Other", "other body");
+            await Assert.ThrowsAsync<RepositoryException>(() => repository.GetCodeUnitAsync(None, typeId, target, true));
+            Assert.Equal("body 1", File.ReadAllText(Path.Combine(target, typeId + ".cdu")));
+            await repository.GetCodeUnitAsync(None, typeId, target, false);
             await repository.GetCodeUnitAsync(None, typeId, exported, true);
             Assert.Equal("body 1", File.ReadAllText(Path.Combine(exported, "Breaker_XCBR.cdu")));
             Assert.True(File.Exists(Path.Combine(exported, "Breaker_XCBR.manifest")));

@@ -115,17 +115,7 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                         throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, typeId.ToString()));
                     }
 
-                    // удалить файлы единицы этого типа, уже лежащие в папке
                     String sameDirManifest = findManifest(destDir, typeId);
-                    if (sameDirManifest != null)
-                    {
-                        File.Delete(sameDirManifest);
-                        String sameDirCdu = Path.ChangeExtension(sameDirManifest, ".cdu");
-                        if (File.Exists(sameDirCdu))
-                        {
-                            File.Delete(sameDirCdu);
-                        }
-                    }
 
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -134,8 +124,21 @@ namespace Elbetix.SiriusCAD.Cloud.FileSysRepositories
                     {
                         exportFileName = CDUInfo.FromFile(manifestPath).ExportFileName;
                     }
-                    File.Copy(manifestPath, Path.Combine(destDir, exportFileName + ".manifest"));
-                    File.Copy(cduPath, Path.Combine(destDir, exportFileName + ".cdu"));
+                    // файлы единицы этого типа под тем же именем заменяются
+                    String destManifestPath = Path.Combine(destDir, exportFileName + ".manifest");
+                    Boolean replace = File.Exists(destManifestPath) && CDUInfo.FromFile(destManifestPath).TypeId == typeId;
+                    File.Copy(manifestPath, destManifestPath, replace);
+                    File.Copy(cduPath, Path.Combine(destDir, exportFileName + ".cdu"), replace);
+                    // удалить файлы единицы этого типа, уже лежащие в папке
+                    if (sameDirManifest != null && !replace)
+                    {
+                        File.Delete(sameDirManifest);
+                        String sameDirCdu = Path.ChangeExtension(sameDirManifest, ".cdu");
+                        if (File.Exists(sameDirCdu))
+                        {
+                            File.Delete(sameDirCdu);
+                        }
+                    }
                 }, cancellationToken).ConfigureAwait(false);
             }
             catch (ArgumentException ex)

@@ -246,7 +246,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 String tempManifestFilePath = await getCodeUnitPart(cancellationToken, "manifest", tempDir, this._repositoryId, typeId);
                 String tempCDUFilePath = await getCodeUnitPart(cancellationToken, "cdu", tempDir, this._repositoryId, typeId);
 
-                // удалить файлы в тех папках, которые будут записаны
                 String[] dirFiles = Directory.GetFiles(destDir, "*.manifest", SearchOption.TopDirectoryOnly);
                 String sameDirManifest = null;
                 for (Int32 i = 0; sameDirManifest == null && i < dirFiles.Length; ++i)
@@ -261,15 +260,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                         //Ошибка чтения манифеста
                     }
                 }
-                if (sameDirManifest != null)
-                {
-                    File.Delete(sameDirManifest);
-                    String cduPath = Path.ChangeExtension(sameDirManifest, ".cdu");
-                    if (File.Exists(cduPath))
-                    {
-                        File.Delete(cduPath);
-                    }
-                }
 
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -282,8 +272,20 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 String destCDUPath = Path.Combine(destDir, exportFileName + ".cdu");
                 if (!isInsideDirectory(destDir, destManifestPath) || !isInsideDirectory(destDir, destCDUPath))
                     throw new CloudOperationException(string.Format(MsgStrings.ResponseContentBadFormat, tempManifestFilePath));
-                File.Copy(tempManifestFilePath, destManifestPath);
-                File.Copy(tempCDUFilePath, destCDUPath);
+                // файлы единицы этого типа под тем же именем заменяются
+                Boolean replace = File.Exists(destManifestPath) && CDUInfo.FromFile(destManifestPath).TypeId == typeId;
+                File.Copy(tempManifestFilePath, destManifestPath, replace);
+                File.Copy(tempCDUFilePath, destCDUPath, replace);
+                // удалить файлы в тех папках, которые будут записаны
+                if (sameDirManifest != null && !replace)
+                {
+                    File.Delete(sameDirManifest);
+                    String cduPath = Path.ChangeExtension(sameDirManifest, ".cdu");
+                    if (File.Exists(cduPath))
+                    {
+                        File.Delete(cduPath);
+                    }
+                }
             }
             catch (ArgumentException ex)
             {
