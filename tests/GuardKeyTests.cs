@@ -41,6 +41,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal(string.Empty, helper.GetAnswer(null));
             Assert.Equal(string.Empty, helper.GetAnswer(Convert.ToBase64String(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 })));
             Assert.Equal(string.Empty, helper.GetPassword());
+
+            helper.Dispose();
+            Assert.False(Mutex.TryOpenExisting("sapr_mutex_using_guard_key", out _));
         }
     }
 }

@@ -69,6 +69,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Guardant
           }
 
           GrdApi.GrdCleanup();
+          _mutex.Dispose();
         }
 
         disposedValue = true;
