@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Elbetix.SiriusCAD.Cloud.Common;
 using Elbetix.SiriusCAD.Cloud.Common.WebServiceModel;
@@ -22,17 +23,26 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
         [Fact]
         public async Task RefusedUserAndGuardKeyChangesRaiseTheirExceptions()
         {
-            Company company = await Server.Authorized(CompanyRepositoryClientFactory.CreateInstance(null, Server.BaseUri)).SaveAsync(None, NewCompany("Refusals"));
-            IIdentityRepositoryClient identities = Server.Authorized(IdentityRepositoryClientFactory.CreateInstance(null, Server.BaseUri));
+            var progress = new ProgressLog();
+            ICompanyRepositoryClient companies = Server.Authorized(CompanyRepositoryClientFactory.CreateInstance(progress, Server.BaseUri));
+            Company company = await companies.SaveAsync(None, NewCompany("Refusals"));
+            await companies.SaveAsync(None, company);
+            IIdentityRepositoryClient identities = Server.Authorized(IdentityRepositoryClientFactory.CreateInstance(progress, Server.BaseUri));
             Identity saved = await identities.SaveAsync(None, NewIdentity(company, NewLogin(), "pw", Text("en", "Dora")));
             await identities.SaveAsync(None, saved);
+            IGuardKeyRepositoryClient keys = Server.Authorized(GuardKeyRepositoryClientFactory.CreateInstance(progress, Server.BaseUri));
 
+            await Assert.ThrowsAsync<ObjectExpiredException>(() => companies.SaveAsync(None, company));
+            await Assert.ThrowsAsync<NotFoundException>(() => companies.DeleteAsync(None, int.MaxValue));
             await Assert.ThrowsAsync<ObjectExpiredException>(() => identities.SaveAsync(None, saved));
             await Assert.ThrowsAsync<InconsistentException>(() => identities.SaveAsync(None, NewIdentity(company, saved.Account.Login, "pw", Text("en", "Eve"))));
             await identities.DeleteAsync(None, saved.Id.Value);
             await Assert.ThrowsAsync<NotFoundException>(() => identities.DeleteAsync(None, saved.Id.Value));
-            await Assert.ThrowsAsync<NotFoundException>(
-                () => Server.Authorized(GuardKeyRepositoryClientFactory.CreateInstance(null, Server.BaseUri)).DeleteAsync(None, 0xFFFFFFFE));
+            await Assert.ThrowsAsync<NotFoundException>(() => identities.CheckLoginExistsAsync(None, saved.Account.Login));
+            await Assert.ThrowsAsync<NotFoundException>(() => keys.DeleteAsync(None, 0xFFFFFFFE));
+            Assert.Null(await keys.VerifyParamsAsync(None, 0xFFFFFFFE, "key-login", "pass"));
+            // only the four saves and the one delete that succeeded report a good answer, once each
+            Assert.Equal(5, progress.Items.Count(m => m == "response is Ok."));
         }
 
         [Theory]

@@ -157,8 +157,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 				var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
 				Log.DebugFormat("Ответ: {0}", response.StatusCode);
-				if(Progress != null)
-					Progress.Report(new List <string> { MsgStrings.ResponseOkProgressMsg });
 				if(HttpStatusCode.UnprocessableEntity == response.StatusCode)
 					throw new InconsistentException(string.Format(MsgStrings.InconsistentArgumentData, "company"));
 				if(HttpStatusCode.Conflict == response.StatusCode)
@@ -259,14 +257,14 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 				var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
 				Log.DebugFormat("Ответ: {0}", response.StatusCode);
-				if(Progress != null)
-					Progress.Report(new List <string> { MsgStrings.ResponseOkProgressMsg });
 				if(HttpStatusCode.UnprocessableEntity == response.StatusCode)
 					throw new InconsistentException(string.Format(MsgStrings.InconsistentArgumentData, "company"));
 				if(response.StatusCode == System.Net.HttpStatusCode.NotFound)
 					throw new NotFoundException(string.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
 
 				await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(false);
+				if(Progress != null)
+					Progress.Report(new List <string> { MsgStrings.ResponseOkProgressMsg });
 			}
 			catch(OperationCanceledException ex)
 			{

@@ -284,10 +284,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 }
                 HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
                 Log.DebugFormat("Ответ: {0}", response.StatusCode);
-                if (Progress != null)
-                {
-                    Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
-                }
 
                 if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {
@@ -298,6 +294,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 {
                     // проверить статус код HTTP, выбросить ошибку если он не ОК
                     await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(false);
+                    if (Progress != null)
+                    {
+                        Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
+                    }
 
                     if (response.Content == null)
                     {
@@ -382,10 +382,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 }
                 HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
                 Log.DebugFormat("Ответ: {0}", response.StatusCode);
-                if (Progress != null)
-                {
-                    Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
-                }
 
                 if(response.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {
@@ -395,6 +391,10 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 {
                     // проверить статус код HTTP, выбросить ошибку если он не ОК
                     await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(false);
+                    if (Progress != null)
+                    {
+                        Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
+                    }
                 }
 
                 return;

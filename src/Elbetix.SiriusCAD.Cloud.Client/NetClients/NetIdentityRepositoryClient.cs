@@ -119,7 +119,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.SendRequest });
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
-        if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
         if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
@@ -207,7 +206,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.SendRequest });
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
-        if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
         if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
@@ -217,6 +215,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
           throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, login));
         }
         await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(false);
+        if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
         return response.StatusCode == HttpStatusCode.OK;
       }
       catch (OperationCanceledException ex)
@@ -270,7 +269,6 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
         if (Progress != null) Progress.Report(new List<string>() { MsgStrings.SendRequest });
         HttpResponseMessage response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         Log.DebugFormat("Ответ: {0}", response.StatusCode);
-        if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
         if (HttpStatusCode.UnprocessableEntity == response.StatusCode)
         {
           throw new InconsistentException(String.Format(MsgStrings.InconsistentArgumentData, "identity"));
@@ -280,6 +278,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
           throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, "0x" + id.ToString("X")));
         }
         await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(false);
+        if (Progress != null) Progress.Report(new List<string>() { MsgStrings.ResponseOkProgressMsg });
       }
       catch (OperationCanceledException ex)
       {
