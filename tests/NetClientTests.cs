@@ -67,6 +67,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal(Role.CDURepoReader, area.ApplicableRoles);
             Repository listed = Assert.Single(area.Repositories);
             Assert.Equal((repository.Id, ReposInterface.FBCodedTemplate), (listed.Id, listed.ReposInterface));
+            Assert.NotNull(log4net.LogManager.Exists(typeof(NetRolesAreaClient).Assembly, typeof(NetRolesAreaClient).FullName));
         }
 
         [Fact]

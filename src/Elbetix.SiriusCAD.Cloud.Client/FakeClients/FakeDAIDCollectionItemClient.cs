@@ -19,7 +19,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients
     {
         #region Private
 
-        private static readonly ILog Log = LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.FakeClients.FakeCDURepositoryClient");
+        private static readonly ILog Log = LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.FakeClients.FakeDAIDCollectionItemClient");
         #endregion
         #region Properties
 

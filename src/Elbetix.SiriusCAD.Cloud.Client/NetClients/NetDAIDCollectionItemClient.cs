@@ -17,7 +17,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
 	public class NetDAIDCollectionItemClient : NetWEBServiceClient, IDAIDCollectionItemClient
 	{
 		private static readonly log4net.ILog Log =
-			log4net.LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCodeUnitGenClient");
+			log4net.LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.NetClients.NetDAIDCollectionItemClient");
 
 		/// <summary>
 		/// Конструктор клиента.

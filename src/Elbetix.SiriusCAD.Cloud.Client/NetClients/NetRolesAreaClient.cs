@@ -20,7 +20,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
     public class NetRolesAreaClient : NetWEBServiceClient,
         IRolesAreaClient
     {
-        private static readonly ILog Log = LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.NetClients.NetCompanyRepositoryClient");
+        private static readonly ILog Log = LogManager.GetLogger("Elbetix.SiriusCAD.Cloud.Client.NetClients.NetRolesAreaClient");
 
         public NetRolesAreaClient(IProgress<List<string>> progress, Uri uri)
                 : base(progress, uri)
