@@ -141,12 +141,13 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             using var folder = new SubstitutionFolder();
             const string signType = "https://cad.vendor.example/schemas/cid/private/ied/sign/code";
             var typeId = Guid.NewGuid();
-            var cidPath = folder.Write("src/Bay1.cid",
+            var cidPath = folder.Write("src/Bay1.v2.cid",
                 $"<SCL xmlns=\"{SclNs.scl}\"><IED name=\"Bay1\"><Private type=\"{signType}\" source=\"old.bin\" /></IED></SCL>");
             folder.Write("src/unit.s4f", $"<project id=\"{typeId}\" defaultLang=\"en\"><summary><desc><local lang=\"en\">Breaker</local></desc></summary>" +
                 "<LnProperties class=\"XCBR\" /></project>");
             folder.Write("FakeCodeUnitGenClient/result.xml",
-                "<AmResult><infoMessages><AmMessage id=\"1\" code=\"7\" text=\"compiled\" argsDescr=\"empty\" /></infoMessages></AmResult>");
+                "<AmResult><infoMessages><AmMessage id=\"1\" code=\"7\" text=\"compiled\" argsDescr=\"empty\" /></infoMessages>" +
+                "<warningMessages><AmMessage id=\"2\" code=\"8\" argsDescr=\"empty\" /></warningMessages></AmResult>");
             folder.Write("FakeDAIDCollectionItemClientPath", "[{\"Id\":5,\"IedName\":\"Bay1\",\"DaPath\":[\"stVal\"]}]");
             var srcDir = folder.Combine("src");
             var resultDir = folder.CreateDir("out");
@@ -158,9 +159,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
                 Fake("FakeDAIDCollectionItemClient", "", Result("FakeDAIDCollectionItemClient", "postDAIDCollection")));
 
             await IEDCodeGenClientFactory.CreateInstance(null, Unreachable, null).CompileAsync(None, srcDir, resultDir);
-            var signs = XElement.Load(Path.Combine(resultDir, "Bay1.cid")).Element(SclNs.scl + "IED").Elements(SclNs.scl + "Private")
+            var signs = XElement.Load(Path.Combine(resultDir, "Bay1.v2.cid")).Element(SclNs.scl + "IED").Elements(SclNs.scl + "Private")
                 .Where(p => (string)p.Attribute("type") == signType).Select(p => (string)p.Attribute("source")).OrderBy(s => s).ToList();
-            Assert.Equal(new[] { "Bay1_core1.bin", "Bay1_core2.bin" }, signs);
+            Assert.Equal(new[] { "Bay1.v2_core1.bin", "Bay1.v2_core2.bin" }, signs);
             Assert.All(signs, s => Assert.True(new FileInfo(Path.Combine(resultDir, s)).Length > 0));
 
             var handler = new ResultHandler();
@@ -173,6 +174,9 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
             Assert.Equal("unit", (string)manifest.Element(SclNs.scl + "SCL").Element(SclNs.scl + "Header").Attribute("id"));
             Assert.True(new FileInfo(Path.Combine(resultDir, typeId + ".cdu")).Length > 0);
             Assert.Equal("compiled", Assert.Single(handler.Result.infoMessages).text);
+            var written = new XElement("AmResult");
+            handler.Result.ToXML(written);
+            Assert.Null(written.Element("warningMessages").Element("AmMessage").Attribute("text"));
 
             var item = Assert.Single(await DAIDCollectionItemClientFactory.CreateInstance(null, Unreachable).postDAIDCollection(None, cidPath));
             Assert.Equal(5, item.Id);

@@ -45,7 +45,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
 
                     // Core1
                     var core1CidTargetPath = Path.Combine(
-                        ResultDir, Path.ChangeExtension(Path.GetFileNameWithoutExtension(baseCidTargetPath) + "_core1", ".bin")
+                        ResultDir, Path.GetFileNameWithoutExtension(baseCidTargetPath) + "_core1.bin"
                         );
 
                     if (File.Exists(core1CidTargetPath))
@@ -73,7 +73,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.FakeClients.Actions
 
                     // Core2
                     var core2CidTargetPath = Path.Combine(
-                        ResultDir, Path.ChangeExtension(Path.GetFileNameWithoutExtension(baseCidTargetPath) + "_core2", ".bin")
+                        ResultDir, Path.GetFileNameWithoutExtension(baseCidTargetPath) + "_core2.bin"
                         );
                      
 

@@ -49,7 +49,7 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients.APIModel.Task
 
       element.Add(new XAttribute("id", id),
                   new XAttribute("code", code),
-                  new XAttribute("text", text),
+                  text != null ? new XAttribute("text", text) : null,
                   new XAttribute("argsDescr", argsDescr));
 
       if (args != null)
