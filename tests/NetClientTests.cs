@@ -166,6 +166,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.Tests
 
             await repository.DeleteCodeUnitAsync(None, typeId);
             Assert.DoesNotContain(await repository.EnumCodeUnitsAsync(None), c => c.TypeId == typeId);
+            await Assert.ThrowsAsync<NotFoundException>(() => repository.GetCodeUnitAsync(None, typeId, exported, false));
+            await Assert.ThrowsAsync<NotFoundException>(() => repository.DeleteCodeUnitAsync(None, typeId));
         }
 
         [Fact]

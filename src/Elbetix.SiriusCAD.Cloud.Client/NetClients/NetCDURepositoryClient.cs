@@ -482,6 +482,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                     Progress.Report(new List<string> { MsgStrings.SendRequest });
                 var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 Log.DebugFormat("Ответ: {0}", response.StatusCode);
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                    throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, typeId.ToString()));
                 await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(continueOnCapturedContext: false);
 
                 if (Progress != null)
@@ -572,6 +574,8 @@ namespace Elbetix.SiriusCAD.Cloud.Client.NetClients
                 }
                 Log.DebugFormat("Ответ: {0}", response.StatusCode);
                 cancellationToken.ThrowIfCancellationRequested();
+                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                    throw new NotFoundException(String.Format(MsgStrings.NotFoundMsg, typeId.ToString()));
                 await HandleResponseStatusCodeError(httpClient, request, response).ConfigureAwait(continueOnCapturedContext: false);
                 if (response.Content == null)
                     throw new CloudOperationException(string.Format(MsgStrings.ResponseContentNull, reqStr));
